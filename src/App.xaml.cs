@@ -5,7 +5,7 @@ namespace taldeZo._0
     /// <summary>
     /// The application class. It adds nothing beyond what Application itself provides.
     /// </summary>
-    public class App : Application
+    public partial class App : Application
     {
     }
 }

@@ -12,7 +12,6 @@ using OBSAREN.CCCD.Model;
 using System.Net;
 using System.Text.RegularExpressions;
 using OBSAREN.Encrype;
-using mdlt.Share.Windows.Wifi;
 using System.Net.Sockets;
 using System.Threading;
 using System.Text;
@@ -58,6 +57,12 @@ namespace taldeZo._0
                 this.enLang.IsChecked = true;
             usbDevCombo.ItemsSource = this.wireDev.hid.pathList;
             wifiDevCombo.ItemsSource = this.pathList;
+        }
+
+        // The licence dialogs need a loaded window; the hidden MainWindow of a device window never loads.
+        private void MetroWindow_Loaded(object sender, RoutedEventArgs e)
+        {
+            checkRegiste();
         }
 
 
