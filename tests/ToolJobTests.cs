@@ -6,6 +6,7 @@ using System.Threading;
 using DeviceStandIn;
 using OBSAREN.CCCD.ViewModel;
 using proto.devStatue;
+using VRAM;
 using Xunit;
 using static OBSAREN.CCCD.CCCD;
 
@@ -86,13 +87,30 @@ namespace tests
         }
 
         [Fact]
-        public void ReadSettings_GivesTheImage()
+        public void ReadSettings_FillsTheImageAndItsProperties()
         {
             dev.readFram(0, 529);
             MsgObjTypeDef msg = next(FAC_READ_FRAM);
             Assert.Equal(0u, getBE(msg.data, 0, 2));
             Assert.Equal(529u, getBE(msg.data, 2, 2));
             Assert.Equal(tool.Image, msg.data.Skip(4).ToArray());
+
+            // As the USB window's handler copies the reply in.
+            devRAM devView = new devRAM();
+            int changes = 0;
+            devView.PropertyChanged += (s, e) => changes++;
+            byte[] _vram = devView.VRAM0;
+            Array.Copy(msg.data, 4, _vram, 0, 529);
+            devView.VRAM0 = _vram;
+            Assert.Equal(1, changes);
+            Assert.Equal("Stand-in Tools", devView.FacName);
+            Assert.Equal("SN0000123", devView.SN_num);
+            Assert.Equal(200, devView.Max_Torque);
+            Assert.Equal(20240917u, devView.devID);
+            Assert.Equal(2222, devView.PassA2);
+            Assert.Equal(1, devView.Unit);
+            Assert.True(devView.hard_joint_flag);
+            Assert.Equal(77u, devView.workID);
         }
 
         [Fact]
