@@ -213,8 +213,8 @@ namespace taldeZo._0
         //参数写入按键
         private void writeUsrSet_Click(object sender, RoutedEventArgs e)
         {
-            // 0x211 is 529, the same length the read buttons request, so the whole image read
-            // earlier is written back.
+            // Writes bytes 0x5E up to 0x211 (529) of the image: the user block. The factory block
+            // 0x00 to 0x5D is left alone.
             wireDev.writeFram(0x005e, 0x211, devView.VRAM0);
         }
 
@@ -247,9 +247,10 @@ namespace taldeZo._0
 
         private void readDevLogAll_Click(object sender, RoutedEventArgs e)
         {
-            // Clears the local cache so that log replies to this request are appended to an empty
-            // list; searchLogs is not cleared here.
+            // Clears the local cache and the shown list so that log replies to this request are
+            // appended to empty lists.
             devView.Logs.Clear();
+            searchLogs.Clear();
             wireDev.readAddLogs();
         }
 

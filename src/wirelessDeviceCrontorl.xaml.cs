@@ -37,8 +37,7 @@ namespace taldeZo._0
             // The grid shows the same collection that the receive handler fills and the export
             // reads, so exports match what is on screen.
             LogGrid.ItemsSource = devView.Logs;
-            // Each result field binds to the SingleLog field's value at this moment; later
-            // assignments to SingleLog do not rebind these controls.
+            // Each result field binds to SingleLog; a new result points them at the new one.
             log_count.DataContext = SingleLog;
             log_TQ.DataContext = SingleLog;
             log_AG.DataContext = SingleLog;
@@ -49,6 +48,9 @@ namespace taldeZo._0
             log_targetAG.DataContext = SingleLog;
             log_result.DataContext = SingleLog;
             connectStatue.DataContext = tcpDev;
+            devID.DataContext = tcpDev;
+            WorkMode.DataContext = tcpDev;
+            targetValue.DataContext = tcpDev;
             tcpDev.regdevice();
         }
         /// <summary>
@@ -72,6 +74,8 @@ namespace taldeZo._0
                             try{
                                 devLog getLog = new devLog(msg.data);
                                 SingleLog = new devLog(msg.data);
+                                foreach (FrameworkElement field in new FrameworkElement[] { log_count, log_TQ, log_AG, log_unit, log_stamp, log_mode, log_targetTQ, log_targetAG, log_result })
+                                    field.DataContext = SingleLog;
                                 // A log with the same count replaces the earlier entry, so a
                                 // resent result does not show up twice. Only the first match is
                                 // removed.
@@ -218,10 +222,9 @@ namespace taldeZo._0
                             saveString += "\r\n";
                             for (int viewindex = 0; viewindex < devView.Logs.Count; viewindex++)
                             {
-                                // Here the count comes before the device ID, which is the reverse
-                                // of the header and the Excel order.
-                                saveString += devView.Logs[viewindex].log_count + ",";
+                                // Device ID first, then count, as in the header and the Excel order.
                                 saveString += devView.Logs[viewindex].log_devId + ",";
+                                saveString += devView.Logs[viewindex].log_count + ",";
                                 saveString += devView.Logs[viewindex].log_boltNumber + ",";
                                 saveString += devView.Logs[viewindex].log_stamp.ToString() + ",";
                                 saveString += devView.Logs[viewindex].log_targetTQ + ",";
@@ -295,6 +298,7 @@ namespace taldeZo._0
             {
                 tcpDev.Open(ipAddr);
                 tcpDev.regdevice();
+                reset_socket_TimeOutEvent();
             }
             catch
             {
@@ -318,6 +322,7 @@ namespace taldeZo._0
         /// </summary>
         private void clo_Closing(object sender, CancelEventArgs e)
         {
+            stop_socket_TimeOutEvent();
             tcpDev.deregdevice();
             tcpDev.Close();
         }
