@@ -38,10 +38,8 @@ namespace OBSAREN.CCCD
             byte[] frame = new byte[6 + data.Length];
             frame[0] = 0xA5;
             frame[1] = 0x5A;
-            frame[2] = (byte)(cmd >> 8);
-            frame[3] = (byte)cmd;
-            frame[4] = (byte)(data.Length >> 8);
-            frame[5] = (byte)data.Length;
+            putBE(frame, 2, cmd, 2);
+            putBE(frame, 4, (UInt32)data.Length, 2);
             Array.Copy(data, 0, frame, 6, data.Length);
             pos_queue.Enqueue(new KeyValuePair<byte[], int>(frame, delay));
             queued.Set();
