@@ -376,8 +376,9 @@ namespace taldeZo._0
                         }
                         catch (Exception excp)
                         {
-                            // The error message is shown and the method returns, so the success
-                            // dialog is skipped.
+                            // The file is closed, the error message is shown and the method
+                            // returns, so the success dialog is skipped.
+                            f_log.Close();
                             DialogManager.ShowMessageAsync(this, owner.getLanguageString("fail") + "!", excp.Message);
                             return;
 
@@ -423,6 +424,7 @@ namespace taldeZo._0
                         }
                         catch (Exception excp)
                         {
+                            f_log.Close();
                             DialogManager.ShowMessageAsync(this, owner.getLanguageString("fail") + "!", excp.Message);
                             return;
                         }
@@ -433,9 +435,9 @@ namespace taldeZo._0
                     
                     DialogManager.ShowMessageAsync(this, owner.getLanguageString("success") + "!", "");
                 }
-                catch
+                catch (Exception excp)
                 {
-                    
+                    DialogManager.ShowMessageAsync(this, owner.getLanguageString("fail") + "!", excp.Message);
                 }
 
             }
@@ -557,12 +559,15 @@ namespace taldeZo._0
             openFile.Filter = "Firmware(*.ug)|*.ug|All(*.*)|*.*";
             if (openFile.ShowDialog() == true)
             {
-                FileStream fs = new FileStream(openFile.FileName, FileMode.Open);
-                this.FW_array = new byte[fs.Length];
-                // Loads the whole file into memory. An empty FW_array later stops programming from
-                // starting.
-                fs.Read(FW_array, 0, (int)fs.Length);
-                fs.Close();
+                // Opened for reading only, so a read-only file or one open in another program loads too.
+                using (FileStream fs = new FileStream(openFile.FileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                {
+                    this.FW_array = new byte[fs.Length];
+                    // Loads the whole file into memory. An empty FW_array later stops programming
+                    // from starting.
+                    fs.Read(FW_array, 0, (int)fs.Length);
+                    fs.Close();
+                }
                 FileInfo FW_info = new FileInfo(openFile.FileName);
                 BinFileName.Content = FW_info.Name;
                 Bindatetime.Content = FW_info.CreationTime;
@@ -583,6 +588,7 @@ namespace taldeZo._0
                     
                     return;
                 }
+                ProgressDialogController controller = null;
                 try
                 {
                     MetroDialogSettings metroSetting = new MetroDialogSettings();
@@ -590,12 +596,13 @@ namespace taldeZo._0
                     metroSetting.AnimateHide = false;
                     // The progress dialog is shown without animation and can't be cancelled while
                     // the device is switched into update mode.
-                    var controller = await DialogManager.ShowProgressAsync(this, "Clear backup", "", false, metroSetting);
+                    controller = await DialogManager.ShowProgressAsync(this, "Clear backup", "", false, metroSetting);
                     await Task.Delay(2000);
                     controller.SetIndeterminate();
                     controller.SetCancelable(false);
                     wireDev.setUpdataMode();
-                    while (!(wireDev.Transable == true)) ;
+                    // Waits without blocking the UI thread, so a disconnect notice can still be shown.
+                    while (!(wireDev.Transable == true)) await Task.Delay(10);
                     controller.SetTitle("Programming, please wait");
                     Thread.Sleep(500);
                     wireDev.writeFW(this.FW_array);
@@ -615,9 +622,12 @@ namespace taldeZo._0
                     await controller.CloseAsync();
                     this.Close();
                 }
-                catch
+                catch (Exception excp)
                 {
-                    
+                    // The progress dialog is closed and the error shown.
+                    if (controller != null)
+                        await controller.CloseAsync();
+                    await DialogManager.ShowMessageAsync(this, owner.getLanguageString("fail") + "!", excp.Message);
                 }
 
             
