@@ -250,6 +250,9 @@ namespace taldeZo._0
         private void wifiSearchButton_Click(object sender, RoutedEventArgs e)
         {
             this.pathList.Clear();
+            // The previous search's socket is closed before a new one is made.
+            if (searchSock != null)
+                searchSock.Close();
             searchSock = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
             iep1 = new IPEndPoint(IPAddress.Broadcast, 48899);
             BroadcastData = Encoding.ASCII.GetBytes("www.device-search.example");
@@ -275,21 +278,24 @@ namespace taldeZo._0
                 {
                     byte[] data = new byte[1024];
                     searchSock.SendTo(BroadcastData, iep1);
-                    searchSock.Receive(data);
+                    int n = searchSock.Receive(data);
 
-                    string dstr = Encoding.ASCII.GetString(data);
+                    string dstr = Encoding.ASCII.GetString(data, 0, n);
                     var resultDev = new wifiDevClass()
                     {
                         Addr = dstr.Split(',')[0],
                         Mac = dstr.Split(',')[1],
                         Name = dstr.Split(',')[2] + "(" + dstr.Split(',')[0] + ")"
                     };
-                    if (this.pathList.Where(x => x.Mac == resultDev.Mac).ToList().Count == 0)
-                        this.Dispatcher.BeginInvoke(new System.Action(() =>
+                    // pathList is only read and changed on the UI thread.
+                    this.Dispatcher.BeginInvoke(new System.Action(() =>
+                    {
+                        if (this.pathList.Where(x => x.Mac == resultDev.Mac).ToList().Count == 0)
                         {
                             this.pathList.Add(resultDev);
                             this.wifiDevCombo.SelectedIndex = 0;
-                        }));
+                        }
+                    }));
                     Thread.Sleep(300);
                 }
                 catch

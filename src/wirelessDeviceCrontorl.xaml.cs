@@ -150,11 +150,12 @@ namespace taldeZo._0
             saveFileDialog.RestoreDirectory = false;
             if (saveFileDialog.ShowDialog() == true)
             {
+                System.IO.FileStream fs = null;
                 try
                 {
                     // Opened with Create, so an existing file is overwritten. Each format branch
-                    // closes the stream itself.
-                    System.IO.FileStream fs = new System.IO.FileStream(saveFileDialog.FileName, System.IO.FileMode.Create);
+                    // closes the stream itself, and a failure closes it in the catch.
+                    fs = new System.IO.FileStream(saveFileDialog.FileName, System.IO.FileMode.Create);
                     //保存excel文件
                     if (saveFileDialog.FilterIndex == 1)
                     {
@@ -242,6 +243,7 @@ namespace taldeZo._0
                             fs.Close();
                         }catch(Exception ex)
                         {
+                            fs.Close();
                             this.ShowMessageAsync(owner.getLanguageString("save_fail"), ex.Message);
                             return;
                         }
@@ -249,6 +251,8 @@ namespace taldeZo._0
                 }
                 catch (Exception ex)
                 {
+                    if (fs != null)
+                        fs.Close();
                     this.ShowMessageAsync(owner.getLanguageString("save_fail"), ex.Message);
                     return;
                 }
