@@ -559,7 +559,8 @@ namespace taldeZo._0
             openFile.Filter = "Firmware(*.ug)|*.ug|All(*.*)|*.*";
             if (openFile.ShowDialog() == true)
             {
-                // Opened for reading only, so a read-only file or one open in another program loads too.
+                // Opened for reading only, so a read-only file or one open in another program
+                // loads too.
                 using (FileStream fs = new FileStream(openFile.FileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
                     this.FW_array = new byte[fs.Length];
