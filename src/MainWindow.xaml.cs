@@ -189,7 +189,7 @@ namespace taldeZo._0
             if (IsRightIP(this.wifiDevCombo.Text))
             {
                 Window control = new wirelessDeviceCrontorl(this.wifiDevCombo.Text, this);
-                control.Title = "WIFI -  " + (string)this.wifiDevCombo.SelectedValue;
+                control.Title = "WIFI -  " + this.wifiDevCombo.SelectedValue;
                 control.Show();
             }
             else
@@ -199,7 +199,7 @@ namespace taldeZo._0
                     if (IsRightIP((string)this.wifiDevCombo.SelectedValue))
                     {
                         Window control = new wirelessDeviceCrontorl((string)this.wifiDevCombo.SelectedValue, this);
-                        control.Title = "WIFI -  " + (string)this.wifiDevCombo.SelectedValue;
+                        control.Title = "WIFI -  " + this.wifiDevCombo.SelectedValue;
                         control.Show();
                     }
                     else

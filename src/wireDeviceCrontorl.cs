@@ -111,7 +111,7 @@ namespace taldeZo._0
                         DialogManager.ShowMessageAsync(this, owner.getLanguageString("success"), "Tips:\r\n"+ owner.getLanguageString("read_log_tips"));//读取成功                
                     }), null);
                 }
-                if(thisCmd== 8197)
+                if(thisCmd== USR_SET_WIFI)
                 {
                     string messageBoxStr = "";
                     // The third data byte selects the WiFi result text for values 0 to 3; any
@@ -603,13 +603,13 @@ namespace taldeZo._0
                     controller.SetCancelable(false);
                     wireDev.setUpdataMode();
                     // Waits without blocking the UI thread, so a disconnect notice can still be shown.
-                    while (!(wireDev.Transable == true)) await Task.Delay(10);
+                    while (!wireDev.Transable) await Task.Delay(10);
                     controller.SetTitle("Programming, please wait");
                     Thread.Sleep(500);
                     wireDev.writeFW(this.FW_array);
                     // Polls once per second until Transable is true again. pos_progress is a
                     // fraction, e.g. 0.374 shows 37%.
-                    while (!(wireDev.Transable == true))
+                    while (!wireDev.Transable)
                     {
                         double rate = wireDev.pos_progress;
                         controller.SetProgress(rate);

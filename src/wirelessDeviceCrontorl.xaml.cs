@@ -59,13 +59,13 @@ namespace taldeZo._0
         /// </summary>
         private void deviceDataRec(CCCD.MsgObjTypeDef msg, out CCCD.MsgObjTypeDef return_msg)
         {
-            // Completion frames and frames with command 0x2006 pass through unchanged.
+            // Completion frames and registration replies pass through unchanged.
             if(
                 msg.cmd != CCCD.DEV_REC_DONE&&
-                msg.cmd != (ushort)0x2006
+                msg.cmd != CCCD.USR_REG_DEVICE
                 )
             {
-                if(msg.cmd == (ushort)0x2004)
+                if(msg.cmd == 0x2004)
                 {
                     // The frame is parsed on the UI thread, and a frame that fails to parse is
                     // dropped without a message.
@@ -209,7 +209,7 @@ namespace taldeZo._0
                         workbook.Close();
                     }
 
-                    if ((int)saveFileDialog.FilterIndex == 2)  //csv文件
+                    if (saveFileDialog.FilterIndex == 2)  //csv文件
                     {
                         try
                         {
