@@ -59,7 +59,7 @@ namespace taldeZo._0
             wifiDevCombo.ItemsSource = this.pathList;
         }
 
-        // The licence dialogs need a loaded window; the hidden MainWindow of a device window never loads.
+        // The licence dialogs need a loaded window.
         private void MetroWindow_Loaded(object sender, RoutedEventArgs e)
         {
             checkRegiste();
@@ -123,8 +123,7 @@ namespace taldeZo._0
             if (regex.IsMatch(strLocalIP))
             {
                 string[] s = strLocalIP.Split('.');
-                int l = s.Length - 1;
-                if (3 == l)
+                if (s.Length == 4)
                 {
                     for (int x = 0; x < s.Length; x++)
                     {

@@ -34,7 +34,7 @@ namespace taldeZo._0
         public ObservableCollection<devLog> searchLogs = new ObservableCollection<devLog>();//搜索的Log数组
         public devContorl wireDev = new devContorl(devContorl.MODE_USB_HID);//设备
 
-        MainWindow owner = new MainWindow();//父窗口
+        MainWindow owner;//父窗口
         NativeWifi.WlanClient.WlanInterface WlanIface;//适配器
 
         VRAM.devRAM devView = new VRAM.devRAM();//视图
@@ -303,7 +303,7 @@ namespace taldeZo._0
         private void expordLogBT_Click(object sender, RoutedEventArgs e)
         {
             SaveFileDialog savefile = new SaveFileDialog();
-            savefile.Filter = "Excel Files (*.xls)|*.xls|Csv Files (*.csv)|*.csv"; ;
+            savefile.Filter = "Excel Files (*.xls)|*.xls|Csv Files (*.csv)|*.csv";
             savefile.FilterIndex = 1;
             savefile.AddExtension = true;
             //设置默认文件类型显示顺序 
@@ -502,8 +502,7 @@ namespace taldeZo._0
             // AT+WSTA= prefix.
             if (wifiUUID.Text != "" && wifiPSW.Text != "")
             {
-                string temp = "AT+WSTA=" + wifiUUID.Text + "," + wifiPSW.Text;
-                wireDev.wifiCmd(temp);
+                wireDev.wifiCmd("AT+WSTA=" + wifiUUID.Text + "," + wifiPSW.Text);
             }
 
         }
@@ -521,7 +520,6 @@ namespace taldeZo._0
                 foreach (WlanAvailableNetwork network in WlanIface.GetAvailableNetworkList(0))
                 {
                     string ssid = WlanHelper.GetStringForSSID(network.dot11Ssid);
-                    bool secure = network.flags.HasFlag(WlanAvailableNetworkFlags.Connected);
 
                     // Duplicates are filtered by SSID text, so only the first network seen under
                     // each name is kept.
@@ -575,8 +573,7 @@ namespace taldeZo._0
                 SHA1CryptoServiceProvider sha1 = new SHA1CryptoServiceProvider();
                 // Upper-case hex SHA-1 digest with the dashes removed, e.g. 40 characters for 20
                 // bytes.
-                string response = BitConverter.ToString(sha1.ComputeHash(FW_array)).Replace("-","");
-                BinHash.Content = response;
+                BinHash.Content = BitConverter.ToString(sha1.ComputeHash(FW_array)).Replace("-","");
             }
         }
 

@@ -25,7 +25,7 @@ namespace taldeZo._0
         /// </summary>
         public devContorl tcpDev = new devContorl(devContorl.MODE_WIFI_TCP);
         private string ipAddr = "";
-        private MainWindow owner = new MainWindow();
+        private MainWindow owner;
         public wirelessDeviceCrontorl(string ipPath, MainWindow _owner)
         {
             owner = _owner;

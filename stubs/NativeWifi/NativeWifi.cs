@@ -55,16 +55,9 @@ namespace NativeWifi.Wlan
         public byte[] SSID;
     }
 
-    [Flags]
-    public enum WlanAvailableNetworkFlags
-    {
-        Connected = 1
-    }
-
     public struct WlanAvailableNetwork
     {
         public Dot11Ssid dot11Ssid;
-        public WlanAvailableNetworkFlags flags;
         public uint wlanSignalQuality;
     }
 }
