@@ -23,7 +23,7 @@ namespace taldeZo._0
     /// </summary>
     public partial class MainWindow : MetroWindow
     {
-        Thread t;
+        Thread searchThread;
         private byte[] BroadcastData;
         static Socket searchSock;
         static IPEndPoint iep1;
@@ -259,14 +259,14 @@ namespace taldeZo._0
             searchSock.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
             try
             {
-                t.Abort();
+                searchThread.Abort();
             }
             catch
             {
 
             }
-            t = new Thread(BroadcastMessage);
-            t.Start();
+            searchThread = new Thread(BroadcastMessage);
+            searchThread.Start();
         }
 
         private void BroadcastMessage()
@@ -308,7 +308,7 @@ namespace taldeZo._0
             try
             {
                 searchSock.Shutdown(SocketShutdown.Both);
-                t.Abort();
+                searchThread.Abort();
             }
             catch { }
 

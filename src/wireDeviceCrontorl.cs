@@ -177,16 +177,16 @@ namespace taldeZo._0
                 // the trailing 8 bytes are ignored.
                 for (int i = 0; i < (msg.dataLen / 64) && (i + 1) * 64 <= msg.data.Length; i++)
                 {
-                    Byte[] temp = new Byte[64];
-                    Array.Copy(msg.data, i * 64, temp, 0, 64);
+                    Byte[] record = new Byte[64];
+                    Array.Copy(msg.data, i * 64, record, 0, 64);
                     // A record that begins with 0xFF 0xFF is skipped without being parsed.
-                    if (temp[0] == 0xff && temp[1] == 0xff)
+                    if (record[0] == 0xff && record[1] == 0xff)
                         continue;
                     try
                     {
                         // A record that fails to parse throws and is dropped, and the remaining
                         // records are still read.
-                        VRAM.devLog newLog = new VRAM.devLog(temp);
+                        VRAM.devLog newLog = new VRAM.devLog(record);
                         // Both collections are bound to UI controls, so additions are queued on
                         // the dispatcher.
                         Dispatcher.BeginInvoke(new Action(() => {
@@ -233,8 +233,8 @@ namespace taldeZo._0
             DateTime date1970 = new DateTime(1970, 1, 1, 0, 0, 0, 0);
             DateTime now = DateTime.Now;
             TimeZone localZone = TimeZone.CurrentTimeZone;
-            DateTime loacalNow = localZone.ToLocalTime(date1970);
-            Int64 ts = (Int64)Math.Round((now - loacalNow).TotalMilliseconds, MidpointRounding.AwayFromZero);
+            DateTime localEpoch = localZone.ToLocalTime(date1970);
+            Int64 ts = (Int64)Math.Round((now - localEpoch).TotalMilliseconds, MidpointRounding.AwayFromZero);
             t.time = (UInt32)(ts / 1000);
             wireDev.writeStatue(t);
 
@@ -265,12 +265,12 @@ namespace taldeZo._0
             {
                 DateTime date1970 = new DateTime(1970, 1, 1, 0, 0, 0, 0);
                 TimeZone localZone = TimeZone.CurrentTimeZone;
-                DateTime loacalNow = localZone.ToLocalTime(date1970);
+                DateTime localEpoch = localZone.ToLocalTime(date1970);
                 // Converts the picker values to epoch seconds the same way as the clock sync. An
                 // unset picker throws on .Value, which is caught, and searchLogs is then left
                 // unchanged.
-                UInt32 startValue = (UInt32)((Int64)Math.Round((startDate.SelectedDateTime.Value - loacalNow).TotalMilliseconds, MidpointRounding.AwayFromZero) / 1000);
-                UInt32 endValue = (UInt32)((Int64)Math.Round((endDate.SelectedDateTime.Value - loacalNow).TotalMilliseconds, MidpointRounding.AwayFromZero) / 1000);
+                UInt32 startValue = (UInt32)((Int64)Math.Round((startDate.SelectedDateTime.Value - localEpoch).TotalMilliseconds, MidpointRounding.AwayFromZero) / 1000);
+                UInt32 endValue = (UInt32)((Int64)Math.Round((endDate.SelectedDateTime.Value - localEpoch).TotalMilliseconds, MidpointRounding.AwayFromZero) / 1000);
                 searchLogs.Clear();
                 foreach (devLog t in devView.Logs)
                 {
@@ -393,31 +393,31 @@ namespace taldeZo._0
                         try
                         {
                             {
-                                string title = "";
+                                string csv = "";
                                 for (int i = 0; i < LogGrid.Columns.Count; i++)
-                                    title += (string)LogGrid.Columns[i].Header + ",";
-                                title += "\r\n";
+                                    csv += (string)LogGrid.Columns[i].Header + ",";
+                                csv += "\r\n";
                                 for (int i = 0; i < searchLogs.Count; i++)
                                 {
-                                    title += searchLogs[i].log_count + ",";
-                                    title += searchLogs[i].log_devId + ",";
-                                    title += searchLogs[i].log_boltNumber + ",";
-                                    title += searchLogs[i].log_stamp.ToString() + ",";
-                                    title += searchLogs[i].log_targetTQ + ",";
-                                    title += searchLogs[i].log_targetAG + ",";
-                                    title += searchLogs[i].log_TQ + ",";
-                                    title += searchLogs[i].log_unit + ",";
-                                    title += searchLogs[i].log_AG + ",";
-                                    title += searchLogs[i].log_mode + ",";
-                                    title += searchLogs[i].log_runTime + ",";
-                                    title += searchLogs[i].log_result + ",";
-                                    title += "\r\n";
+                                    csv += searchLogs[i].log_count + ",";
+                                    csv += searchLogs[i].log_devId + ",";
+                                    csv += searchLogs[i].log_boltNumber + ",";
+                                    csv += searchLogs[i].log_stamp.ToString() + ",";
+                                    csv += searchLogs[i].log_targetTQ + ",";
+                                    csv += searchLogs[i].log_targetAG + ",";
+                                    csv += searchLogs[i].log_TQ + ",";
+                                    csv += searchLogs[i].log_unit + ",";
+                                    csv += searchLogs[i].log_AG + ",";
+                                    csv += searchLogs[i].log_mode + ",";
+                                    csv += searchLogs[i].log_runTime + ",";
+                                    csv += searchLogs[i].log_result + ",";
+                                    csv += "\r\n";
                                 }      
 
                                 // Encoding.Default is the system ANSI code page, so non-ASCII
                                 // headers are written in that code page.
-                                byte[] titleByte = Encoding.Default.GetBytes(title);
-                                f_log.Write(titleByte, 0, titleByte.Length);
+                                byte[] csvBytes = Encoding.Default.GetBytes(csv);
+                                f_log.Write(csvBytes, 0, csvBytes.Length);
                                 f_log.Close();
                             }
 

@@ -167,41 +167,41 @@ namespace taldeZo._0
                         {
                             sheet.CreateRow(index);
                         }
-                        NPOI.HSSF.UserModel.HSSFRow xlsHeader = sheet.GetRow(0) as NPOI.HSSF.UserModel.HSSFRow;
-                        NPOI.HSSF.UserModel.HSSFCell[] xlsHeaderCells = new NPOI.HSSF.UserModel.HSSFCell[LogGrid.Columns.Count];
+                        NPOI.HSSF.UserModel.HSSFRow xlsRow = sheet.GetRow(0) as NPOI.HSSF.UserModel.HSSFRow;
+                        NPOI.HSSF.UserModel.HSSFCell[] xlsCells = new NPOI.HSSF.UserModel.HSSFCell[LogGrid.Columns.Count];
                         // Both the header and the data rows assume exactly 12 grid columns in XAML
                         // order.
-                        for (int xlsHeaderindex = 0; xlsHeaderindex < 12; xlsHeaderindex++)
+                        for (int cellIndex = 0; cellIndex < 12; cellIndex++)
                         {
-                            xlsHeaderCells[xlsHeaderindex] = xlsHeader.CreateCell(xlsHeaderindex) as NPOI.HSSF.UserModel.HSSFCell;
+                            xlsCells[cellIndex] = xlsRow.CreateCell(cellIndex) as NPOI.HSSF.UserModel.HSSFCell;
                         }
-                        for (int xlsHeaderCellsindex = 0; xlsHeaderCellsindex < LogGrid.Columns.Count; xlsHeaderCellsindex++)
+                        for (int cellIndex = 0; cellIndex < LogGrid.Columns.Count; cellIndex++)
                         {
-                            xlsHeaderCells[xlsHeaderCellsindex].SetCellValue((string)LogGrid.Columns[xlsHeaderCellsindex].Header);
+                            xlsCells[cellIndex].SetCellValue((string)LogGrid.Columns[cellIndex].Header);
                         }
 
                         for (int viewindex = 0; viewindex < devView.Logs.Count; viewindex++)
                         {
-                            xlsHeader = sheet.GetRow(viewindex + 1) as NPOI.HSSF.UserModel.HSSFRow;
-                            xlsHeaderCells = new NPOI.HSSF.UserModel.HSSFCell[12];
-                            for (int xlsHeaderindex = 0; xlsHeaderindex < 12; xlsHeaderindex++)
+                            xlsRow = sheet.GetRow(viewindex + 1) as NPOI.HSSF.UserModel.HSSFRow;
+                            xlsCells = new NPOI.HSSF.UserModel.HSSFCell[12];
+                            for (int cellIndex = 0; cellIndex < 12; cellIndex++)
                             {
-                                xlsHeaderCells[xlsHeaderindex] = xlsHeader.CreateCell(xlsHeaderindex) as NPOI.HSSF.UserModel.HSSFCell;
+                                xlsCells[cellIndex] = xlsRow.CreateCell(cellIndex) as NPOI.HSSF.UserModel.HSSFCell;
                             }
                             // Excel cells follow the grid column order: device ID first, then
                             // count.
-                            xlsHeaderCells[0].SetCellValue(devView.Logs[viewindex].log_devId);
-                            xlsHeaderCells[1].SetCellValue(devView.Logs[viewindex].log_count);
-                            xlsHeaderCells[2].SetCellValue(devView.Logs[viewindex].log_boltNumber);
-                            xlsHeaderCells[3].SetCellValue(devView.Logs[viewindex].log_stamp.ToString());
-                            xlsHeaderCells[4].SetCellValue(devView.Logs[viewindex].log_targetTQ);
-                            xlsHeaderCells[5].SetCellValue(devView.Logs[viewindex].log_targetAG);
-                            xlsHeaderCells[6].SetCellValue(devView.Logs[viewindex].log_TQ);
-                            xlsHeaderCells[7].SetCellValue(devView.Logs[viewindex].log_unit);
-                            xlsHeaderCells[8].SetCellValue(devView.Logs[viewindex].log_AG);
-                            xlsHeaderCells[9].SetCellValue(devView.Logs[viewindex].log_mode);
-                            xlsHeaderCells[10].SetCellValue(devView.Logs[viewindex].log_runTime);
-                            xlsHeaderCells[11].SetCellValue(devView.Logs[viewindex].log_result);
+                            xlsCells[0].SetCellValue(devView.Logs[viewindex].log_devId);
+                            xlsCells[1].SetCellValue(devView.Logs[viewindex].log_count);
+                            xlsCells[2].SetCellValue(devView.Logs[viewindex].log_boltNumber);
+                            xlsCells[3].SetCellValue(devView.Logs[viewindex].log_stamp.ToString());
+                            xlsCells[4].SetCellValue(devView.Logs[viewindex].log_targetTQ);
+                            xlsCells[5].SetCellValue(devView.Logs[viewindex].log_targetAG);
+                            xlsCells[6].SetCellValue(devView.Logs[viewindex].log_TQ);
+                            xlsCells[7].SetCellValue(devView.Logs[viewindex].log_unit);
+                            xlsCells[8].SetCellValue(devView.Logs[viewindex].log_AG);
+                            xlsCells[9].SetCellValue(devView.Logs[viewindex].log_mode);
+                            xlsCells[10].SetCellValue(devView.Logs[viewindex].log_runTime);
+                            xlsCells[11].SetCellValue(devView.Logs[viewindex].log_result);
                         }
 
                         workbook.Write(fs);
@@ -216,9 +216,9 @@ namespace taldeZo._0
                             // Fields are joined with commas without quoting, and every line ends
                             // with a trailing comma.
                             string saveString = "";
-                            for (int xlsHeaderindex = 0; xlsHeaderindex < LogGrid.Columns.Count; ++xlsHeaderindex)
+                            for (int cellIndex = 0; cellIndex < LogGrid.Columns.Count; ++cellIndex)
                             {
-                                saveString += (string)LogGrid.Columns[xlsHeaderindex].Header + ",";
+                                saveString += (string)LogGrid.Columns[cellIndex].Header + ",";
                             }
                             saveString += "\r\n";
                             for (int viewindex = 0; viewindex < devView.Logs.Count; viewindex++)
