@@ -565,7 +565,6 @@ namespace taldeZo._0
                     // Loads the whole file into memory. An empty FW_array later stops programming
                     // from starting.
                     fs.Read(FW_array, 0, (int)fs.Length);
-                    fs.Close();
                 }
                 FileInfo FW_info = new FileInfo(openFile.FileName);
                 BinFileName.Content = FW_info.Name;
